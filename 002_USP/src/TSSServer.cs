@@ -1,0 +1,178 @@
+using System;
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+using System.IO;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Diagnostics;
+using PpcCtrls;
+
+namespace USP
+{
+    public class TSSServer
+    {
+        private const string XML_REQUEST = "<?xml version=\"1.0\"?><REQ><DEVID></DEVID></REQ>";
+
+        private TcpListener listener;
+        private readonly byte[] initMessage;
+
+        private List<TSSClient> lstTSSClient;
+
+        public TSSServer()
+        {
+            lstTSSClient = new List<TSSClient>();
+            initMessage = MakeCmdBytes(XML_REQUEST);
+        }
+
+        // 指定ポートでの接続受付を開始
+        public void Start(int port)
+        {
+            IPAddress ipAddr = null;
+
+            // ローカルホストを取得して、IPv4の有効なアドレスがあるかチェック
+            foreach (var x in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
+            {
+                if (x.AddressFamily == AddressFamily.InterNetwork)
+                {
+                    ipAddr = x;
+                    break;
+                }
+            }
+            if (ipAddr == null)
+            {
+                Trace.WriteLine("このホストのIPv4アドレスが取得できません");
+                return;
+            }
+            listener = new TcpListener(IPAddress.Any, port);
+            try
+            {
+                listener.Start();
+            }
+            catch(SocketException e)
+            {
+                Trace.WriteLine("指定ポートで待機を開始できませんでした - " + e.Message);
+                return;
+            }
+            ListenAsync();
+        }
+        public void Stop()
+        {
+            listener.Server.Close();
+            listener.Stop();
+            foreach (var x in lstTSSClient)
+            {
+                x.Tcp.Close();
+            }
+        }
+
+        // 接続受付の非同期メソッド
+        private async Task ListenAsync()
+        {
+            while (true)
+            {
+                var tcp = await listener.AcceptTcpClientAsync();
+                var tssc = new TSSClient();
+
+                tssc.Tcp = tcp;
+                lstTSSClient.Add(tssc);
+
+                // tcpクライアントのIPアドレスを取得
+                IPEndPoint ipEnd = (IPEndPoint)tcp.Client.RemoteEndPoint;
+                tssc.strIPAddr = ipEnd.Address.ToString();
+
+                if (!tcp.Connected)
+                    continue;
+
+                tcp.GetStream().Write(initMessage, 0, initMessage.Length);
+                await RecvDataAsync(tcp);
+            }
+        }
+
+        // 受信を処理する非同期メソッド
+        private async Task RecvDataAsync(TcpClient tcp)
+        {
+            TSSClient tssc = lstTSSClient.Find(x => x.Tcp == tcp);
+            if (tssc == null)
+            {
+                Trace.WriteLine("処理を行うための TSSClientが見つかりません");
+            }
+            byte[] buf = null;
+
+            byte[] recv = new byte[1024];
+            NetworkStream ns = tcp.GetStream();
+            using (MemoryStream ms = new MemoryStream())
+            {
+                do
+                {
+                    var rlen = await ns.ReadAsync(recv, 0, recv.Length);
+                    if (rlen == 0)
+                    {
+                        Trace.WriteLine("Disconnect");
+                        if (tssc != null)
+                        {
+                            tssc.Tcp = null;
+                            foreach (var p in tssc.lstTSSPump)
+                            {
+                                p.Disconnected();
+                            }
+                            lstTSSClient.Remove(tssc);
+                        }
+                        tcp.Close();
+                        ms.Close();
+                        return;
+                    }
+                    ms.Write(recv, 0, rlen);
+                } while (ns.DataAvailable);
+
+                buf = ms.ToArray();
+                ms.Close();
+            }
+
+            if (tssc != null && buf != null)
+            {
+                int i = 0;      // STX位置のポインタ
+                int j;          // ETX位置のポインタ
+                int ln = buf.Length;
+
+                // 1行にまとめられた複数メッセージの対応
+                for (; i < ln; i = j + 1)
+                {
+                    if (buf[i] != 0x02) break;      // チェック用STX出なければループ離脱
+
+                    // ETX位置を探す(起点:既に位置確定しているSTX+1)
+                    if ((j = Array.FindIndex(buf, i + 1, x => x == (Char)'\x03')) <= 0)
+                        break;
+
+                    if (j == ln - 1)
+                    {
+                        tssc.ParseRecvData(buf);
+                        break;
+                    }
+                    // 処理コマンドのBYTE配列を切り出し（STX,ETXを含んだ）
+                    byte[] cmd = new byte[j - i + 1];
+                    Array.Copy(buf, i, cmd, 0, cmd.Length);
+                    tssc.ParseRecvData(cmd);
+                }
+            }
+            RecvDataAsync(tcp);
+        }
+
+        // 渡されたテキストをバイト列にして，TSSのコマンド形式に変換する
+        public static byte[] MakeCmdBytes(string str)
+        {
+            var cmd = Encoding.UTF8.GetBytes(str);
+            var ans = new byte[cmd.Length + 6];
+            ushort crc = CcittCrc.CalcCrc(cmd, cmd.Length);
+            var crc_chars = Encoding.UTF8.GetBytes(crc.ToString("X4"));
+
+            ans[0] = 0x02;  // STX
+            Array.Copy(cmd, 0, ans, 1, cmd.Length);
+            Array.Copy(crc_chars, 0, ans, cmd.Length + 1, 4);
+            ans[cmd.Length + 5] = 0x03; // ETX
+
+            return ans;
+        }
+    }
+
+}
