@@ -21,7 +21,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using ErrorEventArgs = System.IO.Ports.ErrorEventArgs;
+using ErrorEventArgs = System.IO.ErrorEventArgs;
 using Timer = System.Timers.Timer;
 
 namespace PpcCtrls
