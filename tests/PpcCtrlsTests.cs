@@ -223,5 +223,29 @@ namespace Tests
             Assert.False(MemMap.RemoveMmfApp(hwnd));
             Assert.Null(MemMap.ReadAppList().Find(x => x.AppHwnd == hwnd));
         }
+        [Fact]
+        public void PpcFile_DemographItems()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, string.Join("\r\n",
+                "/demographs/", "\tID==12345", "\t漢字姓名==山田 太郎", "\t性別==男",
+                "/remarks/", "\t生年月日==2000/01/01", "\t\t()100,x",
+                "/demographs/", "\t体重==60.5", "身長==170"), Const.SJIS);
+            try
+            {
+                var pf = new PpcFile();
+                Assert.True(pf.ParsePpcTextFile(path));
+                Assert.Equal("12345", pf.GetItemStr("ID"));
+                Assert.Equal("山田 太郎", pf.GetItemStr("漢字姓名"));
+                Assert.Equal("60.5", pf.GetItemStr("体重"));
+                Assert.Null(pf.GetItemStr("身長"));     // 字下げの無い行は項目ではない
+                Assert.Null(pf.GetItemStr("生年月日"));   // /demographs/ 以外の記録は読まない
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            Assert.False(new PpcFile().ParsePpcTextFile(path));
+        }
     }
 }

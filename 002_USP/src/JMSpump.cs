@@ -58,7 +58,7 @@ namespace USP
                 var len = id.Length;
                 if (len == 8) PumpID = id;
                 else if (len > 8) PumpID = id.Substring(0, 8);
-                else if (len < 8) PumpID = JmsDefPumpID.Substring(8 - id.Length) + id;
+                else if (len < 8) PumpID = JmsDefPumpID.Substring(id.Length) + id;
             }
             SetPumpType(EN_PUMPTYPE.JMS, "JMS", PumpID);
             PumpIDCode = Encoding.ASCII.GetBytes(PumpID);
@@ -266,7 +266,7 @@ namespace USP
         //.....タイマーイベント：１秒毎に生きているかポンプに電文を送る
         public override void OnTimer()
         {
-            if (PumpStat == EN_PSTAT.NOTOPEN) return;
+            if (PumpStat == EN_PSTAT.NOPORT) return;
 
             PumpItem.UpdatePumpStatStr();  // 経過時間表示を更新する
 

@@ -79,7 +79,7 @@ namespace USP
                 return;
             }
             string recvData = Encoding.UTF8.GetString(data, 1, len - 6);
-            string clcSum = PpcCtrls.CcittCrc.CalcCrc(data, 1, len - 6).ToString("X4");
+            string clcSum = PpcCtrls.CcittCrc.CalcCrc(data, 1, len - 6, PpcCtrls.CcittCrc.START_XMODEM).ToString("X4");
             if (clcSum != Encoding.UTF8.GetString(data, len - 5, 4))
             {
                 Trace.WriteLine(string.Format("TCP Recv Len:{0}, CalSum:{1}, RcvSum:{2}",

@@ -280,7 +280,7 @@ namespace USP
                         SetTciAgent(true);
                         SetCbxListAgent(AgentCbx, AdmAgent.AgentName);
                     }
-                    if (PumpStat == EN_PSTAT.STOP && pstat > EN_PSTAT.PRIMING && !isTciStart)
+                    if (PumpStat == EN_PSTAT.STOP && pstat == EN_PSTAT.INJECT && !isTciStart)
                     {
                         isTciStart = true;
                         InitTciFlow();
@@ -363,7 +363,7 @@ namespace USP
                     SetTciAgent(true);
                     SetCbxListAgent(AgentCbx, AdmAgent.AgentName);
                 }
-                if (PumpStat == EN_PSTAT.STOP && pstat > EN_PSTAT.PRIMING && !isTciStart)
+                if (PumpStat == EN_PSTAT.STOP && pstat == EN_PSTAT.INJECT && !isTciStart)
                 {
                     isTciStart = true;
                     InitTciFlow();

@@ -144,7 +144,7 @@ namespace USP
                     if ((j = Array.FindIndex(buf, i + 1, x => x == (Char)'\x03')) <= 0)
                         break;
 
-                    if (j == ln - 1)
+                    if (j == ln - 1 && i == 0)
                     {
                         tssc.ParseRecvData(buf);
                         break;
@@ -163,7 +163,7 @@ namespace USP
         {
             var cmd = Encoding.UTF8.GetBytes(str);
             var ans = new byte[cmd.Length + 6];
-            ushort crc = CcittCrc.CalcCrc(cmd, cmd.Length);
+            ushort crc = CcittCrc.CalcCrc(cmd, cmd.Length, CcittCrc.START_XMODEM);
             var crc_chars = Encoding.UTF8.GetBytes(crc.ToString("X4"));
 
             ans[0] = 0x02;  // STX

@@ -28,4 +28,24 @@ namespace USP
             "1", "0.1", "0.01", "0.001"
         };
     }
+
+    /// <summary>
+    /// ポンプの接続ポート種別（PumpInfo.PortType）
+    /// </summary>
+    public static class EN_PORTTYPE
+    {
+        public const int COMPORT = 0;
+        public const int TCPPORT = 1;
+    }
+
+    /// <summary>
+    /// TSSClient の接続モード（1: ポンプ単体，2: ラック）
+    /// </summary>
+    public enum ID_MODE
+    {
+        NON = 0,
+        TSS = 1,
+        RAC = 2,
+        COM,
+    }
 }
