@@ -14,7 +14,7 @@ namespace VINP
     public class VitalItem : INotifyPropertyChanged
     {
         public string Name { get; set; }
-        public int Unit { get; set; }
+        public uint Unit { get; set; }
         public string Label { get; set; }
         /// <summary>
         /// Decides which value boxes the window builds and how the row's values are sent.
