@@ -95,6 +95,7 @@ namespace USP
                pump.SetSoftKey(0xff);
 
            });
+            NetSetNameLv.ItemsSource = sb.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         #region 
