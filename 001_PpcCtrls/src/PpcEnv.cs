@@ -119,6 +119,11 @@ namespace PpcCtrls
             var rc = win.RestoreBounds;
             if (rc.IsEmpty)
             {
+                // ウィンドウを閉じた後（Closed）は現在の位置と大きさを使う
+                rc = new System.Windows.Rect(win.Left, win.Top, win.ActualWidth, win.ActualHeight);
+            }
+            if (double.IsNaN(rc.Left) || double.IsNaN(rc.Top))
+            {
                 return;     // 一度も表示されていない
             }
             SaveWinPosition(appName, (int)rc.Left, (int)rc.Top, (int)rc.Right, (int)rc.Bottom,
