@@ -59,6 +59,10 @@ namespace Tests
             Assert.Equal(120, f.Mantissa);
             Assert.Equal(0, f.Exponent);
             Assert.Equal(0, new PpcFloat("abc").Mantissa);
+            foreach (double v in new[] { 118, 100.1, 0.47 })
+            {
+                Assert.Equal(v, new PpcFloat(v).Value, 6);
+            }
         }
 
         [Fact]
@@ -200,6 +204,7 @@ namespace Tests
                 Assert.Equal("NIBP", list["血圧|SDM"].Item);
                 Assert.Equal(3872u, list["血圧|SDM"].Unit);
                 Assert.Equal("NIBP,mmHg", list["血圧|SDM"].Text);
+                Assert.Equal("COM3", env.Conf["port"]);
             }
             finally
             {

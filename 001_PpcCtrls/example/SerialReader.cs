@@ -23,6 +23,11 @@ namespace SerialReader
 
             ppc = new PpcCtrl(this, "SerialReader.cfg");
             ppc.Init();
+            ppc.CheckPortName();                                // port= の語，設定ファイルの port
+            if (!ppc.IsStartByPaperChart)
+            {
+                ppc.AttachRunningNv();                          // 手で起動したときは動いている記録プログラムにつなぐ
+            }
             ppc.Comm.ParseRecvData = ppc.Comm.RecvLineData;     // CR LF で区切る
             ppc.SetEvtDataRecv(DataReceived);
             ppc.InitStatBar(sbar);
@@ -38,18 +43,21 @@ namespace SerialReader
             };
         }
 
-        // 受信した 1 行を設定ファイルの項目に従って送る
+        // 受信した行（シリアルは 1 行，ドロップは複数行）を設定ファイルの項目に従って送る
         private void DataReceived(byte[] data, int len)
         {
-            string line = Const.SJIS.GetString(data, 0, len).Trim();
-            lastLine.Text = line;
-            string[] nv = line.Split(',');
-            if (nv.Length < 2 || ppc.KeyItemList == null || !ppc.KeyItemList.TryGetValue(nv[0].Trim(), out PpcItemUnit iu))
+            foreach (string l in Const.SJIS.GetString(data, 0, len).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                return;
+                string line = l.Trim();
+                lastLine.Text = line;
+                string[] nv = line.Split(',');
+                if (nv.Length < 2 || ppc.KeyItemList == null || !ppc.KeyItemList.TryGetValue(nv[0].Trim(), out PpcItemUnit iu))
+                {
+                    continue;
+                }
+                ppc.SendNumData(new PpcNumData(iu.Item, iu.Unit, iu.TransformValue(nv[1].Trim())), DateTime.Now);
+                ppc.SetStatBarTime(DateTime.Now);
             }
-            ppc.SendNumData(new PpcNumData(iu.Item, iu.Unit, iu.TransformValue(nv[1].Trim())), DateTime.Now);
-            ppc.SetStatBarTime(DateTime.Now);
         }
 
         [STAThread]

@@ -296,9 +296,9 @@ namespace PpcCtrls
             }
             int e = (int)Math.Log10(x);
             x *= Math.Pow(10, -e);
-            for (; Math.Abs(x - Math.Truncate(x)) > 0.0001 && e > (-16); x *= 10, e--) ;
+            for (; Math.Abs(x - Math.Round(x)) > 0.0001 && e > (-16); x *= 10, e--) ;
             Exponent = e;
-            Mantissa = sign * (int)Math.Truncate(x);
+            Mantissa = sign * (int)Math.Round(x);
         }
 
         public PpcFloat(string vstr)

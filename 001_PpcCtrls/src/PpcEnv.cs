@@ -96,7 +96,9 @@ namespace PpcCtrls
                 {
                     continue;
                 }
-                list[sLine.Substring(0, pos).Trim()] = new PpcItemUnit(sLine.Substring(pos + 1).Trim());
+                string key = sLine.Substring(0, pos).Trim();
+                Conf[key] = sLine.Substring(pos + 1).Trim();     // 設定値にも入れる
+                list[key] = new PpcItemUnit(Conf[key]);
             }
             return list;
         }
