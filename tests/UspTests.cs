@@ -89,6 +89,12 @@ namespace Tests
             tci = new TssTciStatus("0102");
             Assert.Equal(0, tci.TciLibraryNo);
             Assert.Equal(0, tci.TargetConc);
+
+            // 状態応答の 51 バイト目からの TCI 情報：86 バイトでは足りない
+            Assert.Equal(0, new TssTciStatus(new byte[86]).TciLibraryNo);
+            var reply = new byte[87];
+            Array.Copy(b, 0, reply, 51, 36);
+            Assert.Equal(3723, new TssTciStatus(reply).ElapseTime);
         }
 
         [Fact]

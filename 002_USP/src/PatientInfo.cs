@@ -147,7 +147,7 @@ namespace USP
             int len = data.Length;
             if (len == 36)
                 Parse(data);
-            else if (len >= 86)
+            else if (len >= 87)
             {
                 byte[] tci = new byte[36];
                 System.Array.Copy(data, 51, tci, 0, 36);

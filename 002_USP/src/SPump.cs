@@ -310,6 +310,7 @@ namespace USP
                 { 
                     // CFlowを確定前に変更してはならない
                     PumpItem.CFlow = flow; 
+                    PumpItem.NotifyPropertyChanged("CFlow");
                 } 
                 if (PumpItem.PumpAccum != accum)
                 {

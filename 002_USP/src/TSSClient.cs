@@ -550,7 +550,7 @@ namespace USP
                     {
                         return t;
                     }
-                    if (t.ClientIP == id)
+                    if (t.ClientIP == strIPAddr)
                     {
                         return t;
                     }

@@ -81,8 +81,8 @@ namespace USP
             if (PumpStat >= EN_PSTAT.STOP && ElapseTime > 120)
             {
                 ElapseTime = 0;
-                Disconnected();
                 tss?.Dispose();
+                Disconnected();
             }
         }
         public void SetPumpID(string id)
@@ -269,7 +269,7 @@ namespace USP
             if (nAge > 0 && nAge < 120 && PumpAge != nAge) PumpAge = nAge;
             if (nWeight > 0 && nWeight < 2000 && PumpWeight != nWeight)
                 PumpWeight = 0.1 * nWeight;
-            if (bin.Length >= 86)
+            if (bin.Length >= 87)
             {
                 TssTciStatus tci = new TssTciStatus(bin);
                 if (isTciMode = tci.TciLibraryNo != 0)
@@ -298,6 +298,7 @@ namespace USP
                     if (isPreTciMode)
                     {
                         isPreTciMode = false;
+                        isTciStart = false;
                         SetTciAgent(false);
                     }
                 }
@@ -381,6 +382,7 @@ namespace USP
                 if (isPreTciMode)
                 {
                     isPreTciMode = false;
+                    isTciStart = false;
                     SetTciAgent(false);
                 }
             }
