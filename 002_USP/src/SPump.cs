@@ -412,6 +412,43 @@ namespace USP
                 return;
             }
         }
+        private bool isPreTciMode;
+        private bool isTciStart;
+        /// <summary>
+        /// TCI モード中の状態：TCI 薬剤の設定，開始時の初期化，平均流量，ポンプ状態，濃度表示
+        /// </summary>
+        public void SetTciStatus(ComboBox agentCbx, EN_PSTAT pstat, double flow, double accum, double Ct, double Cp, double Ce)
+        {
+            if (!isPreTciMode)
+            {
+                isPreTciMode = true;
+                SetTciAgent(true);
+                SetCbxListAgent(agentCbx, AdmAgent.AgentName);
+            }
+            if (PumpStat == EN_PSTAT.STOP && pstat == EN_PSTAT.INJECT && !isTciStart)
+            {
+                isTciStart = true;
+                InitTciFlow();
+            }
+            if (isTciStart)
+            {
+                SetTciMeanFlow(flow, accum, Ct, Cp, Ce);
+            }
+            SetPumpStatFlowAccumTci(pstat, flow, accum);
+            PumpTciInfo = string.Format(UspConst.TCI_PAR_FMT, Ct, Cp, Ce);
+        }
+        /// <summary>
+        /// TCI モードを抜けたとき
+        /// </summary>
+        public void EndTciMode()
+        {
+            if (isPreTciMode)
+            {
+                isPreTciMode = false;
+                isTciStart = false;
+                SetTciAgent(false);
+            }
+        }
         /// <summary>
         /// TCI: AgentName Samples 
         /// </summary>

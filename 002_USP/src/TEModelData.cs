@@ -161,7 +161,7 @@ namespace USP
     public class TE371Data : TE332Data
     {
         private double ct, cp, ce;
-        private bool isTciMode, isPreTciMode, isTciStart;
+        private bool isTciMode;
         private EN_PSTAT tciStat = EN_PSTAT.STOP;
         private double tciFlow, tciAccum;
 
@@ -185,16 +185,9 @@ namespace USP
             if (sub == 1)
             {
                 isTciMode = pmpMode == UspConst.TE3x_Mode.Length - 1;
-                if (isTciMode && !isPreTciMode)
+                if (!isTciMode)
                 {
-                    isPreTciMode = true;
-                    pump.SetTciAgent(true);
-                    pump.SetCbxListAgent(pump.AgentCbx, pump.AdmAgent.AgentName);
-                }
-                else if (!isTciMode && isPreTciMode)
-                {
-                    isPreTciMode = isTciStart = false;
-                    pump.SetTciAgent(false);
+                    pump.EndTciMode();
                 }
             }
             else if (sub == 2)
@@ -203,21 +196,10 @@ namespace USP
                 ct = BufDbl(0.01, offs, 2);
                 cp = BufDbl(0.01, offs + 2, 2);
                 ce = BufDbl(0.01, offs + 4, 2);
-                if (!isTciMode)
+                if (isTciMode)
                 {
-                    return;
+                    pump.SetTciStatus(pump.AgentCbx, tciStat, tciFlow, tciAccum, ct, cp, ce);
                 }
-                if (pump.PumpStat == EN_PSTAT.STOP && tciStat == EN_PSTAT.INJECT && !isTciStart)
-                {
-                    isTciStart = true;
-                    pump.InitTciFlow();
-                }
-                if (isTciStart)
-                {
-                    pump.SetTciMeanFlow(tciFlow, tciAccum, ct, cp, ce);
-                }
-                pump.SetPumpStatFlowAccumTci(tciStat, tciFlow, tciAccum);
-                pump.PumpTciInfo = string.Format(UspConst.TCI_PAR_FMT, ct, cp, ce);
             }
         }
 

@@ -129,8 +129,6 @@ namespace USP
         private volatile int nEvtWaitStat;
         private int ElapseTime;
         private bool isTciMode;
-        private bool isPreTciMode;
-        private bool isTciStart;
         public int WaitSendCmd(byte cmd, ushort subcmd, byte[] param=null)
         {
             IsWaitResult = true;
@@ -274,33 +272,12 @@ namespace USP
                 TssTciStatus tci = new TssTciStatus(bin);
                 if (isTciMode = tci.TciLibraryNo != 0)
                 {
-                    if (!isPreTciMode)
-                    {
-                        isPreTciMode = true;
-                        SetTciAgent(true);
-                        SetCbxListAgent(AgentCbx, AdmAgent.AgentName);
-                    }
-                    if (PumpStat == EN_PSTAT.STOP && pstat == EN_PSTAT.INJECT && !isTciStart)
-                    {
-                        isTciStart = true;
-                        InitTciFlow();
-                    }
-                    if (isTciStart)
-                    {
-                        SetTciMeanFlow(flow, accm, tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
-                    }
-                    SetPumpStatFlowAccumTci(pstat, flow, accm);
-                    PumpTciInfo = string.Format("Ct: {0:f1}, Cp: {1:f1}, Ce: {2:f1}", tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
+                    SetTciStatus(AgentCbx, pstat, flow, accm, tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
                     return;
                 }
                 else
                 {
-                    if (isPreTciMode)
-                    {
-                        isPreTciMode = false;
-                        isTciStart = false;
-                        SetTciAgent(false);
-                    }
+                    EndTciMode();
                 }
             }
             SetPumpStatFlowAccum(pstat, flow, accm);
@@ -358,33 +335,12 @@ namespace USP
             {
                 string[] dat = xs.Value.Split(',');
                 TssTciStatus tci = new TssTciStatus(dat[dat.Length - 1].Trim());
-                if (!isPreTciMode)
-                {
-                    isPreTciMode = true;
-                    SetTciAgent(true);
-                    SetCbxListAgent(AgentCbx, AdmAgent.AgentName);
-                }
-                if (PumpStat == EN_PSTAT.STOP && pstat == EN_PSTAT.INJECT && !isTciStart)
-                {
-                    isTciStart = true;
-                    InitTciFlow();
-                }
-                if (isTciStart)
-                {
-                    SetTciMeanFlow(flow, accm, tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
-                }
-                SetPumpStatFlowAccumTci(pstat, flow, accm);
-                PumpTciInfo = string.Format("Ct: {0:f1}, Cp: {1:f1}, Ce: {2:f1}", tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
+                SetTciStatus(AgentCbx, pstat, flow, accm, tci.TargetConc, tci.PlasmaConc, tci.EffectConc);
                 return;
             }
             else
             {
-                if (isPreTciMode)
-                {
-                    isPreTciMode = false;
-                    isTciStart = false;
-                    SetTciAgent(false);
-                }
+                EndTciMode();
             }
             SetPumpStatFlowAccum(pstat, flow, accm);
         }
