@@ -31,6 +31,22 @@ namespace Tests
             Assert.Equal(new DateTime(1970, 1, 1, 10, 0, 0), UnixTime.FromUnixTime("3600"));
             Assert.Throws<FormatException>(() => UnixTime.FromUnixTime("x"));
             Assert.InRange(UnixTime.Now() - UnixTime.GetUnixTime(DateTime.UtcNow), -86400, 86400);
+
+            // 日本時間の機械では往復で同じ値，Now も GetUnixTime と一致する
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(3600, UnixTime.GetUnixTime(UnixTime.FromUnixTime(3600)));
+                Assert.Equal(UnixTime.FromUnixTime(0), UnixTime.FromUnixTime(0).ToLocalTime());
+                Assert.InRange(UnixTime.Now() - UnixTime.GetUnixTime(DateTime.UtcNow), -2, 2);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]
@@ -63,6 +79,9 @@ namespace Tests
             {
                 Assert.Equal(v, new PpcFloat(v).Value, 6);
             }
+            Assert.Equal(0, new PpcFloat(0.0).Value);
+            Assert.Equal(0, new PpcFloat(0.0).Exponent);
+            Assert.Equal(1.0 / 3, new PpcFloat(1.0 / 3).Value, 6);
         }
 
         [Fact]
@@ -153,6 +172,11 @@ namespace Tests
                 // 範囲外のデータ長は 8，数字でないボーレートは変えない
                 comm.CommParameter = "COM12:/x/o/1/13";
                 Assert.Equal("COM12:/19200/o/1/8", comm.CommParameter);
+                // ポートが受け付けない 9 ビット，停止ビット 0 も既定値にする
+                comm.CommParameter = "COM12:/x/o/0/9";
+                Assert.Equal("COM12:/19200/o/1/8", comm.CommParameter);
+                comm.SetCommParameter("COM3:/19200/e/0/9");
+                Assert.Equal("COM3:/19200/e/1/8", comm.CommParameter);
 
                 // コロンの無い短い指定はポート名だけ
                 Assert.Equal("COM1", comm.SetCommParameter("COM1"));
@@ -224,6 +248,9 @@ namespace Tests
             Assert.Equal("TestApp", app.AppName);
             Assert.Equal("テスト", app.AppText);
             Assert.Equal(IntPtr.Zero, MemMap.DupCheckMmfApp("NoSuchApp"));
+            // 共有域に収まらない登録は断り，リストは壊さない
+            Assert.False(MemMap.AddMmfApp(new MmfApp((IntPtr)0x7A5C2, "BigApp", new string('x', 2100))));
+            Assert.Null(MemMap.ReadAppList().Find(x => x.AppName == "BigApp"));
             Assert.True(MemMap.RemoveMmfApp(hwnd));
             Assert.False(MemMap.RemoveMmfApp(hwnd));
             Assert.Null(MemMap.ReadAppList().Find(x => x.AppHwnd == hwnd));

@@ -257,6 +257,7 @@ namespace PpcCtrls
             }
             // With no argument, a port name already on Comm is kept if the machine lists it.
             // Otherwise CheckPortName takes the name from the port option or the config file.
+            // A given name (with its parameters) is set on Comm.
             if (string.IsNullOrEmpty(port))
             {
                 if (Array.IndexOf(SerialPort.GetPortNames(), Comm.PortName) < 0)
@@ -270,6 +271,10 @@ namespace PpcCtrls
                         return false;
                     }
                 }
+            }
+            else
+            {
+                Comm.SetCommParameter(port);
             }
 
             // Checked again because CheckPortName may set a name the machine does not list, such
@@ -585,40 +590,47 @@ namespace PpcCtrls
         public IntPtr GetNvHwndWithExecNv(string path)
         {
             // Starts the program, then polls in 1 ms steps until it has a main window or has
-            // exited. WaitForInputIdle throws for a process that has no message loop.
-            Process proc = new Process();
-            proc.StartInfo.FileName = path;
-            proc.StartInfo.Arguments = "";
-            proc.StartInfo.UseShellExecute = false;
-            proc.Start();
-
-            // アイドル待ち
-            proc.WaitForInputIdle();
-
-            // メインウインドウのハンドルが取れるまで待つ
-            while (proc.MainWindowHandle == IntPtr.Zero && proc.HasExited != true)
+            // exited; one that exits first gives zero handles. WaitForInputIdle throws for a
+            // process that has no message loop.
+            using (Process proc = new Process())
             {
-                System.Threading.Thread.Sleep(1);
-                proc.Refresh();
-            }
-            FrameHwnd = proc.MainWindowHandle;
+                proc.StartInfo.FileName = path;
+                proc.StartInfo.Arguments = "";
+                proc.StartInfo.UseShellExecute = false;
+                proc.Start();
 
-            // 子ウインドウのハンドル取得
-            IntPtr findChildHandle = IntPtr.Zero;
-            // The callback returns false on the first child window, which ends the enumeration, so
-            // NvHwnd becomes the first child found. With no children it is zero.
-            Win32Api.EnumChildWindows(this.FrameHwnd,
-                (IntPtr hWnd, IntPtr lParam) =>
+                // アイドル待ち
+                proc.WaitForInputIdle();
+
+                // メインウインドウのハンドルが取れるまで待つ（終了済みのプロセスは先に確かめる）
+                while (proc.HasExited != true && proc.MainWindowHandle == IntPtr.Zero)
                 {
-                    findChildHandle = hWnd;
-                    return false;
-                },
-                IntPtr.Zero);
+                    System.Threading.Thread.Sleep(1);
+                    proc.Refresh();
+                }
+                if (proc.HasExited)
+                {
+                    return this.NvHwnd = FrameHwnd = IntPtr.Zero;   // ウインドウを出さずに終了した
+                }
+                FrameHwnd = proc.MainWindowHandle;
 
-            // アイドル待ち
-            proc.WaitForInputIdle();
+                // 子ウインドウのハンドル取得
+                IntPtr findChildHandle = IntPtr.Zero;
+                // The callback returns false on the first child window, which ends the enumeration, so
+                // NvHwnd becomes the first child found. With no children it is zero.
+                Win32Api.EnumChildWindows(this.FrameHwnd,
+                    (IntPtr hWnd, IntPtr lParam) =>
+                    {
+                        findChildHandle = hWnd;
+                        return false;
+                    },
+                    IntPtr.Zero);
 
-            return this.NvHwnd = findChildHandle;
+                // アイドル待ち
+                proc.WaitForInputIdle();
+
+                return this.NvHwnd = findChildHandle;
+            }
         }
         /// <summary>
         /// NeuroVisor にメニュー指令メッセージを送る

@@ -294,9 +294,10 @@ namespace PpcCtrls
                 sign = -1;
                 x = -x;
             }
-            int e = (int)Math.Log10(x);
+            int e = (x == 0) ? 0 : (int)Math.Log10(x);
             x *= Math.Pow(10, -e);
-            for (; Math.Abs(x - Math.Round(x)) > 0.0001 && e > (-16); x *= 10, e--) ;
+            // 仮数が int に収まる桁までで打ち切る（1/3 のような割り切れない値）
+            for (; Math.Abs(x - Math.Round(x)) > 0.0001 && e > (-16) && x < int.MaxValue / 10.0; x *= 10, e--) ;
             Exponent = e;
             Mantissa = sign * (int)Math.Round(x);
         }

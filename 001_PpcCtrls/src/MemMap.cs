@@ -40,23 +40,24 @@ namespace PpcCtrls
         public static List<MmfApp> ReadAppList()
         {
             if(memMapFile == null){ return null; }
-            var acc = memMapFile.CreateViewAccessor();
-            var lst = new List<MmfApp>();
-            int offs = 0;
-            NvHwnd = ReadIntPtr(acc, ref offs);
-            StartTime = ReadInt32(acc, ref offs);
-
-            int cnt = ReadInt32(acc, ref offs);
-            while (cnt-- > 0)
+            using (var acc = memMapFile.CreateViewAccessor())
             {
-                IntPtr hwnd = ReadIntPtr(acc, ref offs);
-                if (hwnd == IntPtr.Zero) { break; }
-                var name = ReadStr(acc, ref offs);
-                var text = ReadStr(acc, ref offs);
-                lst.Add(new MmfApp(hwnd, name, text));
+                var lst = new List<MmfApp>();
+                int offs = 0;
+                NvHwnd = ReadIntPtr(acc, ref offs);
+                StartTime = ReadInt32(acc, ref offs);
+
+                int cnt = ReadInt32(acc, ref offs);
+                while (cnt-- > 0)
+                {
+                    IntPtr hwnd = ReadIntPtr(acc, ref offs);
+                    if (hwnd == IntPtr.Zero) { break; }
+                    var name = ReadStr(acc, ref offs);
+                    var text = ReadStr(acc, ref offs);
+                    lst.Add(new MmfApp(hwnd, name, text));
+                }
+                return lst;
             }
-            acc.Dispose();
-            return lst;
         }
 
         /// <summary>
@@ -105,29 +106,40 @@ namespace PpcCtrls
         /// 起動中アプリリスト書き込みメソッド
         /// </summary>
         /// <param name="lst">起動中アプリリスト</param>
-        public static void WriteAppList(List<MmfApp> lst)
+        /// <returns>false=データ格納域に収まらないため書き込まなかった</returns>
+        public static bool WriteAppList(List<MmfApp> lst)
         {
-            var acc = memMapFile.CreateViewAccessor();
-            int offs = 0;
-            ulong v = (ulong)(long)NvHwnd;
-            acc.Write(offs, v);
-            offs += 8;
-
-            acc.Write(offs, StartTime);
-            offs += 4;
-
-            acc.Write(offs, lst.Count);
-            offs += 4;
+            // 書き込む前に長さを確かめる（ヘッダ16，アプリ毎に16+文字列，終端8バイト）
+            int size = 16 + 8;
             foreach (var item in lst)
             {
-                v = (ulong)(long)item.AppHwnd;
+                size += 16 + 2 * (item.AppName.Length + item.AppText.Length);
+            }
+            if (size > MemMapDataLength) { return false; }
+
+            using (var acc = memMapFile.CreateViewAccessor())
+            {
+                int offs = 0;
+                ulong v = (ulong)(long)NvHwnd;
                 acc.Write(offs, v);
                 offs += 8;
-                WriteStr(acc, ref offs, item.AppName);
-                WriteStr(acc, ref offs, item.AppText);
+
+                acc.Write(offs, StartTime);
+                offs += 4;
+
+                acc.Write(offs, lst.Count);
+                offs += 4;
+                foreach (var item in lst)
+                {
+                    v = (ulong)(long)item.AppHwnd;
+                    acc.Write(offs, v);
+                    offs += 8;
+                    WriteStr(acc, ref offs, item.AppName);
+                    WriteStr(acc, ref offs, item.AppText);
+                }
+                acc.Write(offs, (UInt64)0);
             }
-            acc.Write(offs, (UInt64)0);
-            acc.Dispose();
+            return true;
         }
 
         /// <summary>
@@ -149,15 +161,14 @@ namespace PpcCtrls
         /// アプリリスト追加
         /// </summary>
         /// <param name="app">追加するアプリ情報</param>
-        /// <returns></returns>
+        /// <returns>false=登録済み，または共有域に収まらない</returns>
         public static bool AddMmfApp(MmfApp app)
         {
             var lst = ReadAppList();
             if (lst?.Find(x => ((IntPtr)x.AppHwnd) == app.AppHwnd) is null)
             {
                 lst.Add(app);
-                WriteAppList(lst);
-                return true;
+                return WriteAppList(lst);
             }
             else
                 return false;

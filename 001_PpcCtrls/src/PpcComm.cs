@@ -219,6 +219,7 @@ namespace PpcCtrls
             int iPos = 0;
             if (nEtc == 1)  //	「0x0D」をサーチ済みの場合
             {
+                nEtc = 0;       // 状態クリア（次の文字がLFでなくても）
                 StoreRecvByte(buf[iPos++]);
                 if (buf[iPos - 1] == EOL[1])
                 {
@@ -416,16 +417,16 @@ namespace PpcCtrls
                             case "1": StopBits = StopBits.One; break;
                             case "1.5": StopBits = StopBits.OnePointFive; break;
                             case "2": StopBits = StopBits.Two; break;
-                            default: StopBits = StopBits.None; break;
+                            default: StopBits = StopBits.One; break;
                         }
                     }
                     if (array.Length > 4)
                     {
                         if (int.TryParse(array[4].Trim(), out int itmp))
                         {
-                            if (itmp < 6 || itmp > 12)
+                            if (itmp < 6 || itmp > 8)
                             {
-                                DataBits = 8;   // 6~12以外のビット長が指定されたらデフォルト値代入
+                                DataBits = 8;   // 6~8以外のビット長が指定されたらデフォルト値代入
                             }
                             else DataBits = itmp;   // 指定ビット長代入
                         }
@@ -473,16 +474,16 @@ namespace PpcCtrls
                         case "1": StopBits = StopBits.One; break;
                         case "1.5": StopBits = StopBits.OnePointFive; break;
                         case "2": StopBits = StopBits.Two; break;
-                        default: StopBits = StopBits.None; break;
+                        default: StopBits = StopBits.One; break;
                     }
                 }
                 if (array.Length > 4)
                 {
                     if (int.TryParse(array[4].Trim(), out int itmp))
                     {
-                        if (itmp < 6 || itmp > 12)
+                        if (itmp < 6 || itmp > 8)
                         {
-                            DataBits = 8;   // 6~12以外のビット長が指定されたらデフォルト値代入
+                            DataBits = 8;   // 6~8以外のビット長が指定されたらデフォルト値代入
                         }
                         else DataBits = itmp;   // 指定ビット長代入
                     }

@@ -1,7 +1,8 @@
 /*
  * Converts between DateTime and whole seconds since 1970-01-01 UTC. GetUnixTime converts to UTC
- * first, Now subtracts the epoch from the local clock reading, and the FromUnixTime overloads add
- * 32400 seconds. The string overload throws on text that is not an integer.
+ * first, Now subtracts the epoch from the UTC clock reading, and the FromUnixTime overloads add
+ * 32400 seconds and mark the result as local (Japan) time, so GetUnixTime and ToLocalTime take it
+ * back unshifted there. The string overload throws on text that is not an integer.
  */
 using System;
 
@@ -13,12 +14,12 @@ namespace PpcCtrls
         private static readonly int JstOffSec = 32400;     // 9 * 3600;
         public static System.DateTime FromUnixTime(int unixTime)
         {
-            return UnixEpoch.AddSeconds(unixTime + JstOffSec);
+            return DateTime.SpecifyKind(UnixEpoch.AddSeconds(unixTime + JstOffSec), DateTimeKind.Local);
         }
         public static System.DateTime FromUnixTime(string strTime)
         {
             int unixTime = int.Parse(strTime);
-            return UnixEpoch.AddSeconds(unixTime + JstOffSec);
+            return DateTime.SpecifyKind(UnixEpoch.AddSeconds(unixTime + JstOffSec), DateTimeKind.Local);
         }
         public static int GetUnixTime(System.DateTime Time)
         {
@@ -27,7 +28,7 @@ namespace PpcCtrls
         }
         public static int Now()
         {
-            return (int)(System.DateTime.Now - UnixEpoch).TotalSeconds;
+            return (int)(System.DateTime.UtcNow - UnixEpoch).TotalSeconds;
         }
     }
 }
