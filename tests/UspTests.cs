@@ -52,7 +52,7 @@ namespace Tests
         [Fact]
         public void AgentSequence_ParseAndCalcSeqFlow()
         {
-            var seq = new AgentSequence("導入,ﾄﾞﾊﾟﾐﾝ,μg/kg/min,3!300,x!5,5!600,3!0");
+            var seq = new AgentSequence("導入,ﾄﾞﾊﾟﾐﾝ,μg/kg/min,3!300,x!5,4,,5!600,3!0,");
             Assert.Equal("導入", seq.SeqName);
             Assert.Equal("ﾄﾞﾊﾟﾐﾝ", seq.AgentName);
             Assert.Equal(new[] { 3.0, 5.0, 3.0 }, seq.SeqDose.Select(x => x.Dose));

@@ -42,7 +42,7 @@ namespace USP
                 string[] sa1 = sa[i].Split('!');
                 double flow;
                 int dur;
-                if (double.TryParse(sa1[0], out flow) && int.TryParse(sa1[1], out dur))
+                if (sa1.Length > 1 && double.TryParse(sa1[0], out flow) && int.TryParse(sa1[1], out dur))
                     SeqDose.Add(new SeqAgentDose(i-2, flow, dur));
             }
         }

@@ -79,6 +79,7 @@ namespace USP
         private bool oyas = false;
 
         private CountdownEvent waitEvent = new CountdownEvent(1);
+        private readonly SemaphoreSlim portLock = new SemaphoreSlim(1, 1);  // モニタとコマンドのポート使用権（一度に一つ）
         public int SeqStep = -1;
 
         private char preStat = ' ';
@@ -459,11 +460,12 @@ namespace USP
         }
 
         protected void PumpMonitor(string req) {
-            if(bWaitRes || IsPauseTime)
+            if(bWaitRes || IsPauseTime || !portLock.Wait(0))
                 return;
 
             Task.Run(() => {
                 bWaitRes = true;
+                waitEvent.Reset();
                 pumpCom.Write(req);
                 enWriteCmd = EN_COM_CMD.COM_MONI;
                 PauseTime(600);
@@ -472,6 +474,7 @@ namespace USP
                 }
                 waitEvent.Reset();
                 bWaitRes = false;
+                portLock.Release();
             });
         }
 
@@ -487,16 +490,16 @@ namespace USP
                 return false;
 
             Task.Run(() => {
-                PumpControl_impl(PumpCmdBase + cmd + ">", 600);
-            });
+                return PumpControl_impl(PumpCmdBase + cmd + ">", 600);
+            }).Wait();                  // このコマンドの応答（またはタイムアウト）を待ってから結果を返す
 
             return CmdResult == 0;  // 成功
         }
 
         // PumpControl()のasync分割(待機)
-        async void PumpControl_impl(string pmpcmd, int n) {
+        async Task PumpControl_impl(string pmpcmd, int n) {
             await Task.Run(() => {       // もう一個共用で動いてるやつを待つ
-                while(bWaitRes) ;
+                portLock.Wait();
             });
 
             await Task.Run(() => {
@@ -505,6 +508,7 @@ namespace USP
 
             bWaitRes = true;
             enWriteCmd = EN_COM_CMD.COM_CMD;
+            waitEvent.Reset();
             pumpCom.Write(pmpcmd);
             if(!waitEvent.Wait(EVT_TIMEOUT)) {          // 応答待ち
                 Trace.WriteLine("Time Out PumpControl - Cmd: " + pmpcmd);
@@ -512,6 +516,7 @@ namespace USP
             }
             waitEvent.Reset();
             bWaitRes = false;
+            portLock.Release();
         }
 
         private bool DoPumpStart() {
@@ -560,9 +565,9 @@ namespace USP
 
         public bool DoPumpFlow(double x) {
             if(PumpType == EN_PUMPTYPE.CSP120) {
-                return PumpControl("FLOW" + ((int)(10000.0 * x)).ToString("D8"));
+                return PumpControl("FLOW" + ((int)Math.Round(10000.0 * x)).ToString("D8"));
             } else if(PumpType == EN_PUMPTYPE.CSP110) {
-                return PumpControl("FLOW" + ((int)(10.0 * x)).ToString("D4"));
+                return PumpControl("FLOW" + ((int)Math.Round(10.0 * x)).ToString("D4"));
             } else
                 return false;
         }
@@ -583,7 +588,7 @@ namespace USP
             bool statbtn = (PumpStat <= EN_PSTAT.STOP);
 
             if(PumpType == EN_PUMPTYPE.CSP120 || PumpType == EN_PUMPTYPE.CSP110) {
-                char pfSyr = (ReplyMsg != null && ReplyMsg.Length > 30)
+                char pfSyr = (ReplyMsg != null && ReplyMsg.Length > ((PumpType == EN_PUMPTYPE.CSP120) ? 37 : 30))
                     ? ReplyMsg[(PumpType == EN_PUMPTYPE.CSP120) ? 37 : 30]
                     : '\0';
 
@@ -620,7 +625,7 @@ namespace USP
                                                    }));
             }
             if(PumpType == EN_PUMPTYPE.CSP120) {
-                char lck = (ReplyMsg != null && ReplyMsg.Length > 30) ? ReplyMsg[43] : '\0';
+                char lck = (ReplyMsg != null && ReplyMsg.Length > 43) ? ReplyMsg[43] : '\0';
 
                 pumpMenu.Items.Add(new Separator());
                 pumpMenu.Items.Add(makeChkMenuItem("キーロック(_K)", lck == '1',
@@ -646,7 +651,7 @@ namespace USP
 
             List<DispItem> items = null;
 
-            if(PumpType == EN_PUMPTYPE.CSP120) {
+            if(PumpType == EN_PUMPTYPE.CSP120 && ReplyMsg.Length > 43) {      // 短い応答では項目を出さない
                 items = new List<DispItem> {
                     new DispItem("PumpType", "CSP120")
                     , new DispItem("SoftVersion", PumpSoftVer)
@@ -679,7 +684,7 @@ namespace USP
                     , new DispItem("キーロック状態", Char2Str(ReplyMsg[43],
                                   "キーロック オフ|キーロック オン|外部コントロールロック オン"))
                 };
-            } else if(PumpType == EN_PUMPTYPE.CSP110) {
+            } else if(PumpType == EN_PUMPTYPE.CSP110 && ReplyMsg.Length > 35) {
                 items = new List<DispItem> {
                     new DispItem("PumpType", "CSP110")
                     , new DispItem("SoftVersion", PumpSoftVer)
@@ -710,7 +715,7 @@ namespace USP
                                   "|6分前|30分前|60分前"))
                     , new DispItem("バッテリー容量", ReplyMsg.Substring(33, 3))
                 };
-            } else if(PumpType == EN_PUMPTYPE.CSP100) {      // 昔のポンプ
+            } else if(PumpType == EN_PUMPTYPE.CSP100 && ReplyMsg.Length > 26) {      // 昔のポンプ
                 items = new List<DispItem> {
                     new DispItem("PumpType", "CSP100")
                     , new DispItem("SoftVersion", PumpSoftVer)

@@ -160,6 +160,7 @@ namespace USP
                 // 受信バイトがなくなるまで他のイベントハンドラはもちろんイベント発生元スレッドもブロック
                 var rdLen = pumpCom.Read(tmpBuf, 0, Math.Min(rdsz, BufSize));
                 var off = 0;
+                if (rcvOffs == 1) msgLen = (rcvBuf[rcvOffs++] = tmpBuf[off++]) + 2;    // 前回はSTXまで：電文長を取得
                 if (rcvOffs == 0 && !seekHeader()) return;
 
                 //.....受信処理を分析する

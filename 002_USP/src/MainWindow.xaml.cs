@@ -110,6 +110,7 @@ namespace USP {
                 if (pos == 0 || line[0] == '#') continue;   // コメント行を飛ばす
                 string sLine = (pos > 0) ? line.Substring(0, pos) : line;
                 sLine = sLine.Trim();
+                if (sLine.Length == 0) continue;            // 字下げしたコメント行
                 string SLine = sLine.ToUpper();
 
                 if (SLine == "[SYSTEM]" || SLine == "[SETTING]") {

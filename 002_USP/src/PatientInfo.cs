@@ -90,13 +90,13 @@ namespace USP
         public bool IsMale
         {
             get { return sex == 1; }
-            set { sex=value?1:2; NotifyPropertyChanged("Sex","AgeSex", "IsMale"); }
+            set { sex=value?1:2; NotifyPropertyChanged("Sex","AgeSex", "IsMale", "IsFemale"); }
         }
 
         public bool IsFemale
         {
             get { return sex == 2; }
-            set { sex = value ? 2 : 1;  NotifyPropertyChanged("Sex", "AgeSex", "IsFemale"); }
+            set { sex = value ? 2 : 1;  NotifyPropertyChanged("Sex", "AgeSex", "IsMale", "IsFemale"); }
         }
         #endregion
 

@@ -21,9 +21,10 @@ namespace USP
 
         void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var s = (sender as TextBox).Text;
-            var ok = double.TryParse(s + e.Text, out _);
-            ok |= (s.Length == 0 && e.Text == "-");     // 負数を打ち込むのを許可する
+            var t = sender as TextBox;
+            var s = t.Text.Remove(t.SelectionStart, t.SelectionLength).Insert(t.SelectionStart, e.Text);    // 入力後の文字列
+            var ok = double.TryParse(s, out _);
+            ok |= (s == "-");     // 負数を打ち込むのを許可する
             e.Handled = !ok;
         }
     }
@@ -36,7 +37,7 @@ namespace USP
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            int flow = System.Convert.ToInt32(value);
+            double flow = System.Convert.ToDouble(value);
             return int.TryParse(parameter as string, out int threshold) && flow > threshold;
         }
 

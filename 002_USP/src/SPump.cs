@@ -120,7 +120,7 @@ namespace USP
         {
             string[] sa = str.Split(new[] { ',' }, 3);   // 出力ポート，薬剤名で分割
             string pstr = sa[0].Trim().ToUpper();        // ポート名のみで，ポート番号を含む
-            string mstr = sa[2].Trim().ToUpper();        // 機種名が格納され，正規化
+            string mstr = (sa.Length > 2) ? sa[2].Trim().ToUpper() : "";   // 機種名が格納され，正規化
 
             // ポートが":CH*"という拡張を持っているときは、前半部分を切出し（:COM3:CH0 などの場合）
             string[] psa = pstr.Split(':');

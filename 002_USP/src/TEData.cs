@@ -84,7 +84,7 @@ namespace USP
             // and third labels.
             foreach (var s in ste1)
             {
-                if ((err1 & 0x01) == 0x01) er += s + "エラー ";
+                if ((err1 & 0x01) == 0x01) er += s + " ";
                 err1 >>= 1;
             }
             if (er != null) Trace.WriteLine("Error: " + er);

@@ -150,7 +150,7 @@ namespace USP
 			else if (0xFF == c)
 			{
 				// SEQ 0xFF marks an error report whose two error bytes follow the 8-byte header.
-				if (te != null) te.OnRecvError(b[ 8], b[ 9]);
+				if (te != null && b.Length >= 10) te.OnRecvError(b[ 8], b[ 9]);
 			}
 			else if (null != te)
 			{

@@ -234,7 +234,7 @@ namespace USP
             this.bSeq = (byte)(this.bSeq + 1);
             if (this.bSeq > 126)
             {
-                this.bSeq = 0;
+                this.bSeq = 1;      // 0はイベント用
             }
             return this.bSeq;
         }
@@ -362,12 +362,14 @@ namespace USP
                 "<RAC_CMD>" + cmd + "</RAC_CMD>" +
                 "<RAC_DAT>" + dat + "</RAC_DAT></REQ>";
             byte[] wbuf = TSSServer.MakeCmdBytes(XML_DEFINITION + xmlRacCmd);
+            lastRacDat = null;      // 応答が無ければ null のまま（前の応答を使わない）
             lastRacCmd = cmd;
             bWaitRes = true;
             this.Tcp.GetStream().WriteAsync(wbuf, 0, wbuf.Length);
             if (!waitRacEvent.Wait(EVT_TIMEOUT))
             {
                 // Time Out
+                lastRacCmd = "";    // 遅れて届いた応答は次のコマンドの応答にしない
                 Trace.WriteLine("Time Out RacCmd - Cmd: " + cmd);
             }
             waitRacEvent.Reset();
@@ -380,8 +382,8 @@ namespace USP
             await Task.Run(() => {
                 SendRacCmd("GETCONNO", "");
                 string err;
-                XElement xstat = lastRacDat.Element("RACSTATUS");
-                if (CheckRacStatus(xstat.Value, out err, out string _))
+                XElement xstat = lastRacDat?.Element("RACSTATUS");
+                if (xstat != null && CheckRacStatus(xstat.Value, out err, out string _))
                 {
                     sb.AppendLine("[RAC選択中の通信環境設定]");
                     appendSettingValue(sb, lastRacDat);
@@ -391,8 +393,8 @@ namespace USP
             
                 string[] acHead = null;
                 SendRacCmd("GETCONHED", "");
-                xstat = lastRacDat.Element("RACSTATUS");
-                if (CheckRacStatus(xstat.Value, out err, out string _))
+                xstat = lastRacDat?.Element("RACSTATUS");
+                if (xstat != null && CheckRacStatus(xstat.Value, out err, out string _))
                 {
                     acHead = lastRacDat.Element("EFFSET").Value.Split(SPLIT_CHAR);
                     sb.Append("通信環境設定: ");
@@ -407,8 +409,8 @@ namespace USP
                 for (int i = 0; acHead != null && i < acHead.Length; i++)
                 {
                     SendRacCmd("GETCONFIG", "<SETNO>" + (i + 1).ToString("00") + "</SETNO>");
-                    xstat = lastRacDat.Element("RACSTATUS");
-                    if (CheckRacStatus(xstat.Value, out err, out string _))
+                    xstat = lastRacDat?.Element("RACSTATUS");
+                    if (xstat != null && CheckRacStatus(xstat.Value, out err, out string _))
                     {
                         sb.AppendLine("[RAC通信環境設定" + (i + 1).ToString() + "] " + rac_sta(acHead[i]));
                         appendSettingValue(sb, lastRacDat);
@@ -483,8 +485,8 @@ namespace USP
                     "<SERVER>192.168.234.30,50000,1,1,10,30000</SERVER>";
                 Trace.WriteLine(xconf.Replace(key, "********"));
                 SendRacCmd("SETCONFIG", xconf);
-                XElement xstat = lastRacDat.Element("RACSTATUS");
-                if (CheckRacStatus(xstat.Value, out string err, out string stat))
+                XElement xstat = lastRacDat?.Element("RACSTATUS");
+                if (xstat != null && CheckRacStatus(xstat.Value, out string err, out string stat))
                 {
                     Trace.WriteLine("Err: " + err + ", Stat:" + stat);
                 }
@@ -503,8 +505,8 @@ namespace USP
                 SendRacCmd("SETCONHED", "<EFFSET>1,0,1,0,0,0,0,0,0,0</EFFSET>");
                 SendRacCmd("SETSKY", "<SKY>F</SKY>");
                 SendRacCmd("SETCONNO", "<SETNO>" + n.ToString("00") + "</SETNO>");
-                XElement xstat = lastRacDat.Element("RACSTATUS");
-                if (CheckRacStatus(xstat.Value, out string err, out string stat))
+                XElement xstat = lastRacDat?.Element("RACSTATUS");
+                if (xstat != null && CheckRacStatus(xstat.Value, out string err, out string stat))
                 {
                     Trace.WriteLine("Err: " + err + ", Stat:" + stat);
                 }

@@ -67,6 +67,7 @@ namespace USP
             this.Loaded += (o, e) => SetDefaultAgent(AgentCbx); 
 		}
         private CountdownEvent waitEvent = new CountdownEvent(1);
+        private readonly object cmdLock = new object();
         public const ushort SOFTKEY1 = 0;
         public const ushort SOFTKEY2 = 85;
         public const ushort SOFTKEY_OFF = 255;
@@ -131,30 +132,36 @@ namespace USP
         private bool isTciMode;
         public int WaitSendCmd(byte cmd, ushort subcmd, byte[] param=null)
         {
-            IsWaitResult = true;
-            SendTcpCmd(cmd, subcmd, param);
-            int rv;
-            if (waitEvent.Wait(EVT_TIMEOUT))
+            lock (cmdLock)      // 待ち合わせは一度に一つのコマンド
             {
-                rv = nEvtWaitStat;
+                IsWaitResult = true;
+                SendTcpCmd(cmd, subcmd, param);
+                int rv;
+                if (waitEvent.Wait(EVT_TIMEOUT))
+                {
+                    rv = nEvtWaitStat;
+                }
+                else
+                {
+                    Trace.WriteLine("Time Out WaitSendCmd - ReqCmd: " + nReqCmd.ToString("X6"));
+                    rv = -1;
+                }
+                IsWaitResult = false;
+                waitEvent.Reset();
+                return rv;
             }
-            else
-            {
-                Trace.WriteLine("Time Out WaitSendCmd - ReqCmd: " + nReqCmd.ToString("X6"));
-                rv = -1;
-            }
-            IsWaitResult = false;
-            waitEvent.Reset();
-            return rv;
         }
         public int SetSoftKey(ushort key = SOFTKEY_OFF)
         {
-            IsWaitResult = true;
-            SendTcpCmd(0xEE, key, null);
-            int rv = waitEvent.Wait(EVT_TIMEOUT) ? nEvtWaitStat : -1;
-            waitEvent.Reset();
-            IsWaitResult = false;
-            return rv;
+            lock (cmdLock)      // 待ち合わせは一度に一つのコマンド
+            {
+                IsWaitResult = true;
+                SendTcpCmd(0xEE, key, null);
+                int rv = waitEvent.Wait(EVT_TIMEOUT) ? nEvtWaitStat : -1;
+                waitEvent.Reset();
+                IsWaitResult = false;
+                return rv;
+            }
         }
         public void RecvCmdData(string b64Cmd,string tag)
         {
@@ -195,7 +202,16 @@ namespace USP
                 }
             }
 
-            if (stat >= 14) return;
+            if (stat >= 14)
+            {
+                if (IsWaitResult && !waitEvent.IsSet)
+                {   // 待機側にエラー状態を返す
+                    IsWaitResult = false;
+                    nEvtWaitStat = stat;
+                    waitEvent.Signal();
+                }
+                return;
+            }
             // ポンプ情報取得                                
             if (n == 0x010020 || n == 0x010000 || n == 0x010002)
             {
@@ -385,9 +401,10 @@ namespace USP
                     {
                         rb = ReplyData;
                         if (rb == null || rb.Length < n + 97) continue;
-                        int nt = rb[1] << 16 | rb[2] << 8 | rb[3];
+                        int h = (n == 8) ? 5 : 1;   // コマンドの位置（処理確認要求の形式では実行コマンド）
+                        int nt = rb[h] << 16 | rb[h + 1] << 8 | rb[h + 2];
                         string nm = Encoding.BigEndianUnicode.GetString(rb, n + 1, 48).TrimEnd((Char)0);
-                        var item = new LibAgent() { LibNo = (UInt16)(rb[2] << 8 | rb[3]), LibName = nm, LibData = new Byte[97] };
+                        var item = new LibAgent() { LibNo = (UInt16)(rb[h + 1] << 8 | rb[h + 2]), LibName = nm, LibData = new Byte[97] };
                         Array.Copy(rb, n, item.LibData, 0, 97);
                         this.Dispatcher.Invoke(() => LibAgentList.Add(item));
                         if (nt >= 0x020001 && nt < 0x020bb8)
@@ -550,7 +567,7 @@ namespace USP
             param[121] = 1;   // 表示時間
             string s = "確認(" + SPump.GetRandom().ToString() + ") " + AdmAgent.AgentName;
             byte[] msg = Encoding.BigEndianUnicode.GetBytes(s);
-            Array.Copy(msg, 0, param, 1, msg.Length);
+            Array.Copy(msg, 0, param, 1, Math.Min(msg.Length, 120));   // 表示時間(param[121])の手前まで
 
             SendTcpCmd(0x01, 0x0201, param);
             MessageBox.Show("ポンプに以下のメッセージを送信しました\r\n" + s, "ポンプメッセージ確認", MessageBoxButton.OK, MessageBoxImage.Information);

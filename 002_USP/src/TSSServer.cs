@@ -54,7 +54,8 @@ namespace USP
                 Trace.WriteLine("指定ポートで待機を開始できませんでした - " + e.Message);
                 return;
             }
-            ListenAsync();
+            ListenAsync().ContinueWith(t => Trace.WriteLine("接続受付を終了しました - " + t.Exception.InnerException.Message),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
         public void Stop()
         {
@@ -84,13 +85,23 @@ namespace USP
                 if (!tcp.Connected)
                     continue;
 
-                tcp.GetStream().Write(initMessage, 0, initMessage.Length);
-                await RecvDataAsync(tcp);
+                try
+                {
+                    tcp.GetStream().Write(initMessage, 0, initMessage.Length);
+                }
+                catch (IOException e)
+                {   // 接続直後に切れたクライアントは外して受付を続ける
+                    Trace.WriteLine("接続要求を送信できませんでした - " + e.Message);
+                    lstTSSClient.Remove(tssc);
+                    tcp.Close();
+                    continue;
+                }
+                _ = RecvDataAsync(tcp);     // 受信はクライアント毎に待つ（他の接続の受付を止めない）
             }
         }
 
         // 受信を処理する非同期メソッド
-        private async Task RecvDataAsync(TcpClient tcp)
+        private async Task RecvDataAsync(TcpClient tcp, byte[] rest = null)
         {
             TSSClient tssc = lstTSSClient.Find(x => x.Tcp == tcp);
             if (tssc == null)
@@ -101,11 +112,21 @@ namespace USP
 
             byte[] recv = new byte[1024];
             NetworkStream ns = tcp.GetStream();
+            byte[] left = null;     // ETXがまだ来ていないメッセージ
             using (MemoryStream ms = new MemoryStream())
             {
+                if (rest != null) ms.Write(rest, 0, rest.Length);   // 前回の続き
                 do
                 {
-                    var rlen = await ns.ReadAsync(recv, 0, recv.Length);
+                    var rlen = 0;
+                    try
+                    {
+                        rlen = await ns.ReadAsync(recv, 0, recv.Length);
+                    }
+                    catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+                    {   // 接続のリセットは切断として扱う
+                        Trace.WriteLine(e.Message);
+                    }
                     if (rlen == 0)
                     {
                         Trace.WriteLine("Disconnect");
@@ -142,7 +163,11 @@ namespace USP
 
                     // ETX位置を探す(起点:既に位置確定しているSTX+1)
                     if ((j = Array.FindIndex(buf, i + 1, x => x == (Char)'\x03')) <= 0)
+                    {
+                        left = new byte[ln - i];    // 次の受信に続ける
+                        Array.Copy(buf, i, left, 0, left.Length);
                         break;
+                    }
 
                     if (j == ln - 1 && i == 0)
                     {
@@ -155,7 +180,7 @@ namespace USP
                     tssc.ParseRecvData(cmd);
                 }
             }
-            RecvDataAsync(tcp);
+            _ = RecvDataAsync(tcp, left);
         }
 
         // 渡されたテキストをバイト列にして，TSSのコマンド形式に変換する
