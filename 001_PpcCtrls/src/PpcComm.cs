@@ -226,7 +226,6 @@ namespace PpcCtrls
                     if (EOL.Length == 2)
                     {	// 2文字終端
                         RecvDone();   // 受信完了
-                        nEtc = 0;       // 状態クリア
                     }
                 }   // end if 0x0a
             }   //? end   状態、「0x0D」をサーチ済み
