@@ -7,7 +7,6 @@
  * records are Shift-JIS strings with a slash-delimited header, and numeric and alarm records are
  * byte buffers built by SetUnixTime, SetPpcNumData and _set_pnd.
  */
-using PpcCtrls;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -97,7 +96,7 @@ namespace PpcCtrls
         private double fPrevWeight;
         public bool IsWpfWindow()
         {
-            return (mainWindow is System.Windows.Window) ? true : false;
+            return mainWindow is System.Windows.Window;
         }
 
         #region virtual method
@@ -310,7 +309,7 @@ namespace PpcCtrls
         /// </summary>
         public bool CheckPortName()
         {
-            string sPort; ;
+            string sPort;
             if (!String.IsNullOrEmpty(PpcPortName))
             {
                 sPort = PpcPortName;
@@ -561,7 +560,7 @@ namespace PpcCtrls
         /// </summary>
         /// <param name="mutex">対象資源名</param>
         /// <returns>true:存在，false:存在しない</returns>
-        public static bool CheckMutex(string mutex = "metaChartIsMonitoring")
+        public static bool CheckMutex(string mutex = Const.MUTEX_MONITORING)
         {
             // Opening the mutex by name only tests whether it exists. A zero handle means it is
             // missing or cannot be opened, and a real handle is closed at once.
@@ -580,7 +579,7 @@ namespace PpcCtrls
         /// <returns>true:動作中，false:動作していない</returns>
         public static bool IsPpcMonitoring()
         {
-            return CheckMutex("metaChartIsMonitoring");
+            return CheckMutex(Const.MUTEX_MONITORING);
         }
         /// <summary>
         /// NeuroVisorを参照するハンドルを取得する
@@ -734,7 +733,7 @@ namespace PpcCtrls
         /// </summary>
         /// <param name="text">送るデータ</param>
         /// <returns>TRUE</returns>
-        public bool SendTextData(string text, uint uCmd = 21u)
+        public bool SendTextData(string text, uint uCmd = Const.PPC_CMD_TEXT)
         {
             // Sends Shift-JIS text with uCmd in dwData. The unmanaged copy gets a trailing zero
             // byte that cbData counts, so "abc" is sent as 4 bytes. The buffer can be freed right
@@ -788,7 +787,7 @@ namespace PpcCtrls
         {
             // Each element goes on its own tab-indented line. An empty array sends the header
             // alone.
-            StringBuilder sb = new StringBuilder((string)"/demographs/");
+            StringBuilder sb = new StringBuilder("/demographs/");
             foreach (string dmg in arDemographs)
             {
                 sb.Append("\r\n\t").Append(dmg);
@@ -873,7 +872,7 @@ namespace PpcCtrls
             {
                 return false;
             }
-            return SendTextData(fname, 32u);
+            return SendTextData(fname, Const.PPC_CMD_OPENFILE);
         }
         /// <summary>
         /// 相対時刻[ms]をバイナリ配列に設定
@@ -919,7 +918,7 @@ namespace PpcCtrls
                         if ((i == 0 && (pnd.Data[1] != null || pnd.Data[2] != null)) ||
                             (i == 1 && pnd.Data[2] != null))
                         {
-                            buf[offs++] = 0xff;
+                            buf[offs++] = Const.PPC_ITEM_SEPARATOR;
                         }
                     }
                 }
@@ -954,7 +953,7 @@ namespace PpcCtrls
             // 送信データ配列初期化
             Win32Api.COPYDATASTRUCT cData = new Win32Api.COPYDATASTRUCT
             {
-                dwData = (IntPtr)12u,
+                dwData = (IntPtr)Const.PPC_CMD_BINARY,
                 cbData = (uint)len,
                 lpData = pBuf
             };
@@ -982,7 +981,7 @@ namespace PpcCtrls
             int aLen = ba.Length;
             byte[] abuf = new byte[aLen + 16];
             int i = 0;
-            abuf[i++] = 0x04;
+            abuf[i++] = Const.PPC_ITEM_ALARM;
             SetUnixTime(abuf, ref i, time);
             // 項目名
             Buffer.BlockCopy(ba, 0, abuf, i, aLen);
@@ -1005,7 +1004,7 @@ namespace PpcCtrls
             // The record is 0x01, five time bytes, then the item from SetPpcNumData. Only the aOfs
             // bytes actually filled are sent, not all 256.
             int aOfs = 0;
-            abuf[aOfs++] = 0x01;
+            abuf[aOfs++] = Const.PPC_ITEM_NUMERIC;
             SetUnixTime(abuf, ref aOfs, time);
             SetPpcNumData(abuf, ref aOfs, pnd);
             return SendBinaryData(abuf, aOfs);
@@ -1022,7 +1021,7 @@ namespace PpcCtrls
             byte[] abuf = new byte[128 * i];
             int aOfs = 0;
             // 項目終話
-            abuf[aOfs++] = 0x01;
+            abuf[aOfs++] = Const.PPC_ITEM_NUMERIC;
             // 時刻設定
             SetUnixTime(abuf, ref aOfs, time);
             // 先頭データ設定
@@ -1030,7 +1029,7 @@ namespace PpcCtrls
             // 次データ以降
             for (int j = 1; j < i; j++)
             {
-                abuf[aOfs++] = 0xff;
+                abuf[aOfs++] = Const.PPC_ITEM_SEPARATOR;
                 SetPpcNumData(abuf, ref aOfs, arPnd[j]);
             }
             // バイナリデータ送信
@@ -1055,10 +1054,8 @@ namespace PpcCtrls
         /// </summary>
         public bool SetHotKey(int ID, int MOD_KEY, int KEY)
         {
-            IntPtr hwnd = this.MyHwnd;
-
             // 登録済みならエラー
-            return (Win32Api.RegisterHotKey(hwnd, nHotKey = ID, MOD_KEY, KEY) != 0);
+            return (Win32Api.RegisterHotKey(this.MyHwnd, nHotKey = ID, MOD_KEY, KEY) != 0);
         }
         /// <summary>
         /// The key code must be hex with a 0x prefix, so "0x70" gives 112. Any other text returns
@@ -1066,14 +1063,12 @@ namespace PpcCtrls
         /// </summary>
         public bool SetHotKey(int id, int modkey, string str)
         {
-            IntPtr hwnd = this.MyHwnd;
-
             int ck;
             if (str.StartsWith("0x") && int.TryParse(str.Substring(2),
                 NumberStyles.HexNumber, null, out ck))
             {
                 // 登録済みならエラー
-                return (Win32Api.RegisterHotKey(hwnd, nHotKey = id, modkey, ck) != 0);
+                return (Win32Api.RegisterHotKey(this.MyHwnd, nHotKey = id, modkey, ck) != 0);
             }
             return false;
         }
@@ -1088,10 +1083,9 @@ namespace PpcCtrls
         /// </summary>
         public void RemoveHotKey(int id = 0)
         {
-            IntPtr hwnd = this.MyHwnd;
             if (nHotKey > 0)
             {
-                Win32Api.UnregisterHotKey(hwnd, id > 0 ? id : nHotKey);
+                Win32Api.UnregisterHotKey(this.MyHwnd, id > 0 ? id : nHotKey);
             }
         }
         /// <summary>

@@ -165,7 +165,7 @@ namespace PpcCtrls
         public static bool AddMmfApp(MmfApp app)
         {
             var lst = ReadAppList();
-            if (lst?.Find(x => ((IntPtr)x.AppHwnd) == app.AppHwnd) is null)
+            if (lst?.Find(x => x.AppHwnd == app.AppHwnd) is null)
             {
                 lst.Add(app);
                 return WriteAppList(lst);
@@ -182,7 +182,7 @@ namespace PpcCtrls
         public static bool RemoveMmfApp(IntPtr hwnd)
         {
             var lst = ReadAppList();
-            var app = lst?.Find(x => ((IntPtr)x.AppHwnd) == hwnd);
+            var app = lst?.Find(x => x.AppHwnd == hwnd);
             if (app is object)
             {
                 lst.Remove(app);

@@ -98,7 +98,7 @@ namespace PpcCtrls
                 DiscardInBuffer();
                 DiscardOutBuffer();
                 Step = CommStep.Open;
-                if (RecvBuffer == null) { RecvBuffer = new byte[iRecvBufferSize]; };
+                if (RecvBuffer == null) { RecvBuffer = new byte[iRecvBufferSize]; }
                 return true;
             }
             catch (Exception ex)
@@ -158,7 +158,7 @@ namespace PpcCtrls
             }
             else
             {
-                CtrlBase.Log($"データ受信時のイベントハンドラが設定されていません");
+                CtrlBase.Log("データ受信時のイベントハンドラが設定されていません");
             }
 
 
@@ -175,7 +175,7 @@ namespace PpcCtrls
             }
             else
             {
-                CtrlBase.Log($"シリアルポートエラー発生時のイベントハンドラが設定されていません");
+                CtrlBase.Log("シリアルポートエラー発生時のイベントハンドラが設定されていません");
             }
 
         }
@@ -371,25 +371,23 @@ namespace PpcCtrls
                 }
                 string stopbits2str()
                 {
-                    if (StopBits == StopBits.One) { return "1"; };
-                    if (StopBits == StopBits.OnePointFive) { return "1.5"; };
-                    if (StopBits == StopBits.Two) { return "2"; };
-                    if (StopBits == StopBits.None) { return "0"; };
+                    if (StopBits == StopBits.One) { return "1"; }
+                    if (StopBits == StopBits.OnePointFive) { return "1.5"; }
+                    if (StopBits == StopBits.Two) { return "2"; }
+                    if (StopBits == StopBits.None) { return "0"; }
                     return "?";
                 }
-                string str = $"{PortName}:/{BaudRate:D}/{par2char()}/{stopbits2str()}/{DataBits}";
-                return str;
+                return $"{PortName}:/{BaudRate:D}/{par2char()}/{stopbits2str()}/{DataBits}";
             }
 
             set
             {
-                string cstr = value;
-                var ccka = cstr.LastIndexOf(':');
+                var colonPos = value.LastIndexOf(':');
 
-                if (ccka > 2)
+                if (colonPos > 2)
                 {   // ポート名は最短でCOM1=4Bytes
-                    PortName = cstr.Substring(0, ccka);    // ポートを表す文字列を分離する
-                    var array = cstr.Split('/');
+                    PortName = value.Substring(0, colonPos);    // ポートを表す文字列を分離する
+                    var array = value.Split('/');
                     if (array.Length > 1)
                     {
                         if (int.TryParse(array[1].Trim(), out int itmp))
@@ -434,18 +432,18 @@ namespace PpcCtrls
 
                 else
                 {    // ポート名が最短共に例外動作
-                    PortName = cstr;
+                    PortName = value;
                 }
             }
         }
 
         public string SetCommParameter(string param)
         {
-            var ccka = param.LastIndexOf(':');
+            var colonPos = param.LastIndexOf(':');
 
-            if (ccka > 2)
+            if (colonPos > 2)
             {   // ポート名は最短でCOM1=4Bytes
-                PortName = param.Substring(0, ccka);    // ポートを表す文字列を分離する
+                PortName = param.Substring(0, colonPos);    // ポートを表す文字列を分離する
                 var array = param.Split('/');
                 if (array.Length > 1)
                 {
