@@ -232,10 +232,10 @@ namespace USP
                 Array.Copy(buf, ReplyData, len);
                 var ms = buf[15];
                 var pstat = PumpStat;
-                if ((ms & 0x10) != 0 || (ms & 0x40) != 0) pstat = EN_PSTAT.FASTFWD;     // 早送り
-                else if ((ms & 0x20) != 0) pstat = EN_PSTAT.PRIMING;                    // 早送り積算なし
-                else if ((ms & 0x04) != 0) pstat = EN_PSTAT.STOP;                       // 注入停止
-                else if ((ms & 0x08) != 0) pstat = EN_PSTAT.INJECT;                     // 注入開始
+                if ((ms & JMSPSTAT_FFWDSUM) != 0 || (ms & JMSPSTAT_BOLUS) != 0) pstat = EN_PSTAT.FASTFWD;     // 早送り
+                else if ((ms & JMSPSTAT_FFWDNSUM) != 0) pstat = EN_PSTAT.PRIMING;                    // 早送り積算なし
+                else if ((ms & JMSPSTAT_INJSTOP) != 0) pstat = EN_PSTAT.STOP;                       // 注入停止
+                else if ((ms & JMSPSTAT_INJSTART) != 0) pstat = EN_PSTAT.INJECT;                     // 注入開始
                 var Flow = 0.1 * (buf[28] + (buf[29]<<8));
                 var Accum = 0.1 * (buf[30] + (buf[31]<<8));
                 SetPumpStatFlowAccum(pstat, Flow, Accum);
@@ -246,15 +246,15 @@ namespace USP
                 var unit = buf[19];
                 var cu = unit == 1 ? "μg/kg/min" : (unit == 2 || unit == 3) ? "mg/kg/hr" : "ml/hr";
                 // 薬剤表示
-                var hospname = cu;
+                var agentInfo = cu;
                 if (unit != 0)
                 {
                     var Dose = 0.1 * (buf[24] + (buf[25] << 8)); // 薬剤量
                     var MedVol = 0.1 * (buf[26] + (buf[27] << 8)); // 薬液量
                     var CurCC = 0.01 * (buf[20] + (buf[21] << 8)); // 投与量
-                    hospname = CurCC.ToString() + " " + cu + ", [" + Dose.ToString() + "mg/" + MedVol.ToString() + "ml]"; // 投与量 単位, [薬剤量/薬液量]
+                    agentInfo = CurCC.ToString() + " " + cu + ", [" + Dose.ToString() + "mg/" + MedVol.ToString() + "ml]"; // 投与量 単位, [薬剤量/薬液量]
                 }
-                if (hospname != PreStatus) PumpTciInfo = PreStatus = hospname;
+                if (agentInfo != PreStatus) PumpTciInfo = PreStatus = agentInfo;
 			}
             return;
         }

@@ -14,8 +14,6 @@ using System.Linq;
 using System.Configuration;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
-using System.CodeDom;
-using System.CodeDom.Compiler;
 
 namespace USP {
     /// <summary>
@@ -182,7 +180,7 @@ namespace USP {
             }
 
             // TCPの場合は 待ち受けを開始する
-            if(SPump.PumpList.Any( c => c.PumpItem.PortType == 1)) {
+            if(SPump.PumpList.Any( c => c.PumpItem.PortType == EN_PORTTYPE.TCPPORT)) {
                 int p = 0;
                 foreach (string key in new string[] { "TPSSPort", "TcpPort"}) {
                     if(dcInit.ContainsKey(key) && int.TryParse(dcInit[key], out p)) {

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.IO.Compression;
 
 namespace USP
 {
@@ -88,7 +87,7 @@ namespace USP
         /// </summary>
         public bool IsStopped
         {
-            get { return (int)PumpStat < 12;  }
+            get { return PumpStat < EN_PSTAT.INJECT;  }
         }
 
         /// <summary>
@@ -119,7 +118,7 @@ namespace USP
         {
             //　状態を更新するポーリング開始のトリガーに使うので
             this.PumpStat = EN_PSTAT.NOPORT;
-            this.PortType = 0;
+            this.PortType = EN_PORTTYPE.COMPORT;
             this.PumpTypeStr = "unknown";
         }
 

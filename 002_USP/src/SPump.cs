@@ -278,7 +278,7 @@ namespace USP
             {
                 PumpItem.PumpStat = pstat;
             }
-            double f = (int)pstat > 10 ? flow : 0;
+            double f = pstat > EN_PSTAT.STOP ? flow : 0;
             if (PumpItem.PumpFlow != f)
             {
                 PumpItem.PumpFlow = f;
@@ -291,9 +291,9 @@ namespace USP
         }
         public void SetPumpStatFlowAccum(EN_PSTAT pstat, double flow, double accum)
         {
-            if ((int)pstat < (int)EN_PSTAT.HOB)
+            if (pstat < EN_PSTAT.HOB)
             {
-                if ((int)PumpStat >= (int)EN_PSTAT.HOB)
+                if (PumpStat >= EN_PSTAT.HOB)
                 {
                     // Flowは「Bolus前の値」にして積算bolus量を計算
                     SetAgentFlow(0);
@@ -305,7 +305,7 @@ namespace USP
                     SetInfoMessage("ボーラス投与量: " + d.ToString(), 2000);
                 }
 
-                SetAgentFlow((int)pstat > 10 ? flow : 0);
+                SetAgentFlow(pstat > EN_PSTAT.STOP ? flow : 0);
                 if (!IsInputData && PumpItem.CFlow != flow) 
                 { 
                     // CFlowを確定前に変更してはならない
@@ -376,7 +376,7 @@ namespace USP
             }, now);
 
             // CtがあらたにたったAgentを　CTdip={平均dose}で送る.これは投与量の設定のみで追加の時刻は不要。停止時は0
-            double d = (int)PumpStat > 10 ? Ct : 0;
+            double d = PumpStat > EN_PSTAT.STOP ? Ct : 0;
             
             if (fPrevCt != d)
             {

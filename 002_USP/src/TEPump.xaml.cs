@@ -33,11 +33,11 @@ namespace USP
 		/// each send.
 		/// </summary>
 		private byte[] NegoMessage = new byte[] { STX,0,0,0,0,0,1,0};
-		private byte[] InitNego = new byte[] { 0x37, 0, 0, 0, 0, 0, 1, 0};
+		private byte[] InitNego = new byte[] { UspConst.TE371, 0, 0, 0, 0, 0, 1, 0};
 		TEData te;
 		int ElapseTime;
 
-		readonly byte[] TPList = { 0x37, 0x35, 0x33, 0x10, 0x13 };	// TE-371, 352, 332, 161, 131 
+		readonly byte[] TPList = { UspConst.TE371, UspConst.TE352, UspConst.TE332, UspConst.TE161, UspConst.TE131 };
 		int nTPListIndex;
 		byte bSeq;
 
@@ -105,7 +105,7 @@ namespace USP
 			if (this.PumpStat != EN_PSTAT.PORTOPEN || pumpCom == null) return false;
 			TpCode = 0;
 			byte c = InitNego[0] = NextTpCode();
-			pumpCom.BaudRate = ( c == 0x35/*352*/? 38400 : 9600);	// 352はボーレートが9600と違うため接続失敗してしまう
+			pumpCom.BaudRate = ( c == UspConst.TE352 ? 38400 : 9600);	// 352はボーレートが9600と違うため接続失敗してしまう
 			return pumpCom.Write(ByteToNibble(InitNego));
 		}
 
@@ -134,11 +134,11 @@ namespace USP
 				c = TpCode = b[0];
 				switch (c)
 				{
-					case 0x37:  te = new TE371Data(this); break;
-					case 0x35:  te = new TE352Data(this); break;
-					case 0x33:  te = new TE332Data(this); break;
-					case 0x10:  te = new TE161Data(this); break;
-					case 0x13:  te = new TE131Data(this); break;
+					case UspConst.TE371:  te = new TE371Data(this); break;
+					case UspConst.TE352:  te = new TE352Data(this); break;
+					case UspConst.TE332:  te = new TE332Data(this); break;
+					case UspConst.TE161:  te = new TE161Data(this); break;
+					case UspConst.TE131:  te = new TE131Data(this); break;
 					default:
 						SetPumpType(EN_PUMPTYPE.TE, "TE-???");
 						te = null;
@@ -222,7 +222,7 @@ namespace USP
 			this.ContextMenu = MakePumpContextMenu();
 		}
 		#region Utility Methods
-		byte isNibble(byte hi, byte lo)
+		byte NibblePairToByte(byte hi, byte lo)
 		{
 			// Example: the pair 0xC3, 0x5A gives a = b = 0x30 and c = d = 0x0A, so the byte is
 			// 0x3A; on a mismatch a message is shown and the combined value is still returned.
@@ -257,7 +257,7 @@ namespace USP
 			var dat = new byte[l];
 			for (int i = 0; i < l; i++)
 			{
-				dat[i] = isNibble(nib[i * 2 + 1], nib[i * 2 + 2]);
+				dat[i] = NibblePairToByte(nib[i * 2 + 1], nib[i * 2 + 2]);
 			}
 			return dat;
 		}

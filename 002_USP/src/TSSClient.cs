@@ -144,7 +144,7 @@ namespace USP
 
                 if (target_tssp != null)
                 {
-                    System.Threading.Tasks.Task.Run(() => target_tssp.RecvCmdData(xcmd.Value, rootTag));
+                    Task.Run(() => target_tssp.RecvCmdData(xcmd.Value, rootTag));
                 }
                 return;
             }
@@ -201,7 +201,7 @@ namespace USP
                                         continue;
                                     }
                                 }
-                                System.Threading.Tasks.Task.Run(() => target_tssp.RecvXmlData(xch));
+                                Task.Run(() => target_tssp.RecvXmlData(xch));
                             }
                         }
                     }
@@ -217,7 +217,7 @@ namespace USP
                 TSSPump target_tssp = lstTSSPump.Find(x => x.DeviceID == sRepDevid);
                 if (target_tssp != null)
                 {
-                    System.Threading.Tasks.Task.Run(() => target_tssp.RecvCmdData(sRepCmd, rootTag));
+                    Task.Run(() => target_tssp.RecvCmdData(sRepCmd, rootTag));
                 }
             }
             else if (xracCmd != null && xracCmd.Value == lastRacCmd)
@@ -476,7 +476,7 @@ namespace USP
         {
             await Task.Run(() => {
                 SendRacCmd("SETSKY", "<SKY>1</SKY>");
-                string key = da(WLAN_KEY);
+                string key = ToHexString(WLAN_KEY);
                 string xconf = "<SETNO>03</SETNO>" +
                     "<SETNAME>0,ORH3</SETNAME>" +
                     "<LAN>1,192.168.234.200,255.255.255.0,192.168.234.1</LAN>" +
@@ -514,14 +514,14 @@ namespace USP
  
         }
 
-        string da(string str)
+        string ToHexString(string str)
         {
             StringBuilder sb = new StringBuilder(128);
-            byte[] usa = Encoding.ASCII.GetBytes(str);
-            for(int i=0; i < usa.Length; i++)
+            byte[] bytes = Encoding.ASCII.GetBytes(str);
+            for(int i=0; i < bytes.Length; i++)
             {
-                sb.Append(HexChar[(usa[i] >> 4) & 0xF]);
-                sb.Append(HexChar[usa[i] & 0xF]);
+                sb.Append(HexChar[(bytes[i] >> 4) & 0xF]);
+                sb.Append(HexChar[bytes[i] & 0xF]);
             }
             return sb.ToString();
         }

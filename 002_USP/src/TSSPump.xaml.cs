@@ -806,14 +806,14 @@ namespace USP
                     GetCommSetting();
                 }));
             }
-            if(tss?.nMode == 2)
+            if(tss?.nMode == (int)ID_MODE.RAC)
             {
                 contextMenu.Items.Add(makeMenuItem("ラック通信設定取得(_R)", (o, a) =>
                 {
                     tss?.GetRacSetting();
                 }));
             }
-            if (tss?.nMode == 2)
+            if (tss?.nMode == (int)ID_MODE.RAC)
             {
                 contextMenu.Items.Add(makeMenuItem("ラック通信サンプル設定(_S)", (o, a) =>
                 {
@@ -841,7 +841,7 @@ namespace USP
                 new DispItem("PumpType",PumpItem.PumpTypeStr),
                 new DispItem("PumpID",PumpItem.PumpID),
                 new DispItem("DeviceID",DeviceID),
-                new DispItem("接続モード",tss?.nMode == 1 ? "ポンプ単体" : tss?.nMode == 2 ? "ラック接続" : "---"),
+                new DispItem("接続モード",tss?.nMode == (int)ID_MODE.TSS ? "ポンプ単体" : tss?.nMode == (int)ID_MODE.RAC ? "ラック接続" : "---"),
                 new DispItem("クライアントIP",tss?.strIPAddr),
                 new DispItem("流量",PumpItem.PumpFlow.ToString()),
                 new DispItem("積算量",PumpItem.PumpAccum.ToString()),

@@ -159,10 +159,10 @@ namespace USP
                 // 1行にまとめられた複数メッセージの対応
                 for (; i < ln; i = j + 1)
                 {
-                    if (buf[i] != 0x02) break;      // チェック用STX出なければループ離脱
+                    if (buf[i] != Const.STX) break;      // チェック用STX出なければループ離脱
 
                     // ETX位置を探す(起点:既に位置確定しているSTX+1)
-                    if ((j = Array.FindIndex(buf, i + 1, x => x == (Char)'\x03')) <= 0)
+                    if ((j = Array.FindIndex(buf, i + 1, x => x == Const.ETX)) <= 0)
                     {
                         left = new byte[ln - i];    // 次の受信に続ける
                         Array.Copy(buf, i, left, 0, left.Length);
@@ -191,10 +191,10 @@ namespace USP
             ushort crc = CcittCrc.CalcCrc(cmd, cmd.Length, CcittCrc.START_XMODEM);
             var crc_chars = Encoding.UTF8.GetBytes(crc.ToString("X4"));
 
-            ans[0] = 0x02;  // STX
+            ans[0] = Const.STX;
             Array.Copy(cmd, 0, ans, 1, cmd.Length);
             Array.Copy(crc_chars, 0, ans, cmd.Length + 1, 4);
-            ans[cmd.Length + 5] = 0x03; // ETX
+            ans[cmd.Length + 5] = Const.ETX;
 
             return ans;
         }

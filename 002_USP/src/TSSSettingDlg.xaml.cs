@@ -31,7 +31,7 @@ namespace USP
         private async void GetCommStat()
         {
             StringBuilder sb = new StringBuilder(2000);
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
            {
                int ec = pump.WaitSendCmd(1, 0x300, null);
                if (ec != 0)
@@ -46,7 +46,7 @@ namespace USP
                sb.AppendLine("通信環境設定番号: " + comSet.ToString());
 
                // ソフトキーを有効にする -- 
-               if (pump.SetSoftKey(0) != 0)
+               if (pump.SetSoftKey(TSSPump.SOFTKEY1) != 0)
                    return;
 
                // 通信環境ヘッダー
@@ -54,7 +54,7 @@ namespace USP
                if (ec != 0)
                {
                    pump.SetInfoMessage("通信環境ヘッダの取得に失敗しました" + ec.ToString("X2"), 2000);
-                   pump.SetSoftKey(0xff);
+                   pump.SetSoftKey(TSSPump.SOFTKEY_OFF);
                    return;
                }
                ra = pump.ReplyData;
@@ -70,7 +70,7 @@ namespace USP
                    if (ec != 0)
                    {
                        pump.SetInfoMessage("通信環境の取得に失敗しました" + ec.ToString("X2"), 2000);
-                       pump.SetSoftKey(0xff);
+                       pump.SetSoftKey(TSSPump.SOFTKEY_OFF);
                        return;
                    }
                    ra = pump.ReplyData;
@@ -92,7 +92,7 @@ namespace USP
                    sb.AppendLine("受信待期間:" + ((ra[offset + 105] << 8 | ra[offset + 106]) / 1000));
                } // for i
 
-               pump.SetSoftKey(0xff);
+               pump.SetSoftKey(TSSPump.SOFTKEY_OFF);
 
            });
             NetSetNameLv.ItemsSource = sb.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);

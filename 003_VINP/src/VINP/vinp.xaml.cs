@@ -262,7 +262,7 @@ namespace VINP
          * ********************************* */
         private void SendDummyDataToPaperChart()
         {
-            wpc.SendNumData(new PpcCtrls.PpcNumData("vinp", 512u, 0d, 0), DateTime.Now);
+            wpc.SendNumData(new PpcNumData("vinp", 512u, 0d, 0), DateTime.Now);
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace VINP
                 {   // Mean
                     if (!string.IsNullOrWhiteSpace(vitalItem.Mean))
                     {
-                        pnd = new PpcCtrls.PpcNumData(
+                        pnd = new PpcNumData(
                             vitalItem.Name,
                             vitalItem.Unit,
                             vitalItem.Mean,
@@ -311,7 +311,7 @@ namespace VINP
                     }
                     if (flag > 0)
                     {
-                        pnd = new PpcCtrls.PpcNumData(vitalItem.Name, vitalItem.Unit, vals);
+                        pnd = new PpcNumData(vitalItem.Name, vitalItem.Unit, vals);
                     }
                 }
                 if (pnd != null)
