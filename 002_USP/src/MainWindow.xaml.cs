@@ -109,17 +109,17 @@ namespace USP {
                 string sLine = (pos > 0) ? line.Substring(0, pos) : line;
                 sLine = sLine.Trim();
                 if (sLine.Length == 0) continue;            // 字下げしたコメント行
-                string SLine = sLine.ToUpper();
+                string upperLine = sLine.ToUpper();
 
-                if (SLine == "[SYSTEM]" || SLine == "[SETTING]") {
+                if (upperLine == "[SYSTEM]" || upperLine == "[SETTING]") {
                     conf = EN_CONF_ITEM.SYSTEM;
-                } else if (SLine == "[DRUG]" || SLine == "[AGENT]") {
+                } else if (upperLine == "[DRUG]" || upperLine == "[AGENT]") {
                     conf = EN_CONF_ITEM.AGENT;
-                } else if (SLine == "[PUMP]") {
+                } else if (upperLine == "[PUMP]") {
                     conf = EN_CONF_ITEM.PUMP;
-                } else if (SLine == "[SEQ]") {
+                } else if (upperLine == "[SEQ]") {
                     conf = EN_CONF_ITEM.SEQ;
-                } else if (SLine.StartsWith("[")) {
+                } else if (upperLine.StartsWith("[")) {
                     conf = EN_CONF_ITEM.NONE;
                 } else {
                     switch (conf) {

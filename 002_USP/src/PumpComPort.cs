@@ -36,8 +36,8 @@ namespace USP
                 // デフォルトを設定して、n/s/nの３つ全部が有るならその値に書き換える
                 string[] sp = st[1].Split('/');
                 int.TryParse(sp[0], out int br); BaudRate = (br >= 110 && br <= 256000) ? br : baudrate;
-                if (sp.Length > 1) Parity = sp.Length > 1 ? (sp[1][0] == 'N') ? Parity.None: (sp[1][0] == 'O') ? Parity.Odd : (sp[1][0] == 'E') ? Parity.Even : (sp[1][0] == 'M') ? Parity.Mark : (sp[1][0] == 'S') ? Parity.Space : parity : parity;
-                if (sp.Length > 2) StopBits = sp.Length > 2 ? (sp[2] == "1") ? StopBits.One : (sp[2] == "2") ? StopBits.Two : (sp[2] == "1.5") ? StopBits.OnePointFive : stopbits : stopbits;
+                if (sp.Length > 1) Parity = (sp[1][0] == 'N') ? Parity.None: (sp[1][0] == 'O') ? Parity.Odd : (sp[1][0] == 'E') ? Parity.Even : (sp[1][0] == 'M') ? Parity.Mark : (sp[1][0] == 'S') ? Parity.Space : parity;
+                if (sp.Length > 2) StopBits = (sp[2] == "1") ? StopBits.One : (sp[2] == "2") ? StopBits.Two : (sp[2] == "1.5") ? StopBits.OnePointFive : stopbits;
                 if (sp.Length > 3) { int.TryParse(sp[3], out int db); DataBits = (db >= 5 && db <= 8) ? db : databits; }
             }
         }

@@ -121,7 +121,7 @@ namespace USP
             tss.SendTcpCmd(this, cmd, subcmd, param);
         }
         public const Char NulChr = (Char)0x00;
-        public const Byte ZeroChr = (Byte)0x30;
+        public const Byte ZeroChr = 0x30;
         private volatile bool IsWaitResult = false;
         private Byte[] binInfo;
         private Byte[] binReply;
